@@ -176,7 +176,7 @@ namespace Book.BLL
             List<MessagePart> attachments = msg.FindAllAttachments();
             //这里的附件文件夹从时间开始
              string yearmonth = System.DateTime.Now.ToString("yyyy-MM");
-            string uppath=Helper.GetWebconfig("helpdesk_webconfig").Replace("web.config", "uploads")+"\\"+yearmonth+"\\";
+            string uppath=Helper.GetWebconfig("helpdesk_webconfig").Replace("web.config", "uploads")+"/"+yearmonth+"/";
              string dirPath =uppath;
             //建立一个路径保存附件
             if (!System.IO.Directory.Exists(dirPath))
@@ -335,7 +335,7 @@ namespace Book.BLL
 
                 //获取模板，发起的邮件主题邮件
                 
-                string template = System.IO.File.ReadAllText(Helper.GetWebconfig("helpdesk_webconfig").Replace("web.config", "template\\Mailtemplate_new.htm")) ;             
+                string template = System.IO.File.ReadAllText(Helper.GetWebconfig("helpdesk_webconfig").Replace("web.config", "template/Mailtemplate_new.htm")) ;             
                 string url = Helper.GetWebconfig("helpdesk_url") + "helpdesk/ticket_view.aspx?id=" + obj;
                 string title2 = "【TicketID:" + obj + "】" + title;              
 
@@ -432,9 +432,9 @@ namespace Book.BLL
 
                 //拼通知邮件
                 string url = Helper.GetWebconfig("helpdesk_url") + "helpdesk/ticket_view.aspx?id=" + ticketID;
-                string title2 = "";
+                string title2 = "Re:【TicketID:" + ticketID + "】" + title;
                 string sendcontents = "";
-                string template =System.IO.File.ReadAllText(Helper.GetWebconfig("helpdesk_webconfig").Replace("web.config", "template\\Mailtemplate_reply.htm"));
+                string template =System.IO.File.ReadAllText(Helper.GetWebconfig("helpdesk_webconfig").Replace("web.config", "template/Mailtemplate_reply.htm"));
                 template = template.Replace("$url$", url);
                 template = template.Replace("$id$", ticketID.ToString());
                 template = template.Replace("$displayname$", displayname);
