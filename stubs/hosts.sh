@@ -52,11 +52,12 @@ userdb {
 }
 CF
 pkill -x dovecot || true
-sleep 1
+while pgrep -x dovecot >/dev/null; do sleep 0.2; done
 dovecot -c /etc/dovecot/helpdesk.conf > /var/log/dovecot-start.log 2>&1
 
 dotnet build stubs/SqlServer -v q -nologo
 pkill -f SqlServer.dll || true
+while pgrep -f SqlServer.dll >/dev/null; do sleep 0.2; done
 nohup dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 1433 src/MonitorEmail_PopSmtp/MonitorEmail_PopSmtp/helpdesk.sql \
   > /var/log/helpdesk-sqlserver.log 2>&1 &
 
