@@ -11,6 +11,7 @@ namespace SqlServer
 {
     public class Session
     {
+        const string ServerName = "SqlServer";
         static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         //VERSION, ENCRYPTION = NOT_SUP, INSTOPT, MARS
         static readonly byte[] PreLogin = { 0x00, 0x00, 0x15, 0x00, 0x06, 0x01, 0x00, 0x1B, 0x00, 0x01, 0x02, 0x00, 0x1C, 0x00, 0x01,
@@ -100,7 +101,7 @@ namespace SqlServer
             BinaryWriter w = new BinaryWriter(new MemoryStream());
             //ENVCHANGE: collation
             w.Write(new byte[] { 0xE3, 0x08, 0x00, 0x07, 0x05, 0x09, 0x04, 0xD0, 0x00, 0x34, 0x00 });
-            byte[] name = Encoding.Unicode.GetBytes("SqlServer");
+            byte[] name = Encoding.Unicode.GetBytes(ServerName);
             w.Write((byte)0xAD);
             w.Write((ushort)(1 + 4 + 1 + name.Length + 4));
             w.Write((byte)1);
@@ -235,13 +236,13 @@ namespace SqlServer
             {
                 byte[] text = Encoding.Unicode.GetBytes(e.Message);
                 w.Write((byte)0xAA);
-                w.Write((ushort)(4 + 1 + 1 + 2 + text.Length + 1 + 18 + 1 + 4));
+                w.Write((ushort)(4 + 1 + 1 + 2 + text.Length + 1 + ServerName.Length * 2 + 1 + 4));
                 w.Write(50000);
                 w.Write((byte)1);
                 w.Write((byte)16);
                 w.Write((ushort)(text.Length / 2));
                 w.Write(text);
-                BVarChar(w, "SqlServer");
+                BVarChar(w, ServerName);
                 BVarChar(w, "");
                 w.Write(1);
                 Done(w, rpc ? 0xFE : 0xFD, 0x02, 0);
