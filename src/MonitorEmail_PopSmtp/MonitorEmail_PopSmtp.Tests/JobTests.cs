@@ -149,19 +149,23 @@ namespace MonitorEmail_PopSmtp.Tests
             }
 
             Clear();
-            string first = "第一封 " + Guid.NewGuid(), second = "第二封 " + Guid.NewGuid();
-            Send("alice@helpdesk.test", first, new BodyBuilder { HtmlBody = "1" });
-            Thread.Sleep(1100);
-            Send("alice@helpdesk.test", second, new BodyBuilder { HtmlBody = "2" });
-            string max = SetConfig("every_time_fetch_max_count", "1");
+            string[] subjects = { "第一封 " + Guid.NewGuid(), "第二封 " + Guid.NewGuid(), "第三封 " + Guid.NewGuid() };
+            foreach (string s in subjects)
+            {
+                Send("alice@helpdesk.test", s, new BodyBuilder { HtmlBody = s });
+                Thread.Sleep(1100);
+            }
+            string max = SetConfig("every_time_fetch_max_count", "2");
             string desc = SetConfig("mail_order_desc", "1");
             try
             {
+                object last = DBHelper.Instance.ExeScalar("select max(id) from helpdesk_lists");
                 MOService.GetEmail(DateTime.Now);
-                Assert.Equal(new[] { 0, 1 }, new[] { Tickets(first).Rows.Count, Tickets(second).Rows.Count });
+                Assert.Equal(new[] { subjects[2], subjects[1] }, TitlesAfter(last));
                 SetConfig("mail_order_desc", "0");
+                last = DBHelper.Instance.ExeScalar("select max(id) from helpdesk_lists");
                 MOService.GetEmail(DateTime.Now);
-                Assert.Equal(new[] { 1, 1 }, new[] { Tickets(first).Rows.Count, Tickets(second).Rows.Count });
+                Assert.Equal(new[] { subjects[1], subjects[2] }, TitlesAfter(last));
             }
             finally
             {
@@ -270,6 +274,12 @@ namespace MonitorEmail_PopSmtp.Tests
         {
             return DBHelper.Instance.ExeDataSet("select * from helpdesk_lists where title=@title",
                 new[] { new SqlParameter("@title", Helper.GetWebconfig("prex") + subject) }).Tables[0];
+        }
+
+        static List<string> TitlesAfter(object id)
+        {
+            return DBHelper.Instance.ExeDataSet("select title from helpdesk_lists where id>@id order by id", new[] { new SqlParameter("@id", id) })
+                .Tables[0].Rows.Cast<DataRow>().Select(r => r["title"].ToString().Substring(Helper.GetWebconfig("prex").Length)).ToList();
         }
 
         static string Uid(string email)

@@ -105,8 +105,8 @@ namespace Book.BLL
                 #endregion
                 #region ~ 从最早的一条
                 else
-                    //从最早的第1封开始
-                    for (int index = 1; k < count; index++)
+                    //从要收取的count封里最早的一封开始
+                    for (int index = allEmails - count + 1; k < count; index++)
                     {
                         try
                         {
