@@ -31,6 +31,13 @@ namespace OpenPop.Mime
             return html == null ? null : new MessagePart(html);
         }
 
+        //第一个 text/plain 部分，没有就返回 null
+        public MessagePart FindFirstPlainTextVersion()
+        {
+            TextPart text = message.BodyParts.OfType<TextPart>().FirstOrDefault(p => p.IsPlain);
+            return text == null ? null : new MessagePart(text);
+        }
+
         //除正文以外的所有叶子部分：附件和内嵌的图片等
         public List<MessagePart> FindAllAttachments()
         {

@@ -76,6 +76,13 @@ namespace MonitorEmail_PopSmtp.Tests
             Assert.Equal(title, Mails("alice").Single().Subject);
             Assert.Equal(title, Mails("support").Single().Subject);
             Assert.Contains(subject, File.ReadAllText(@"C:\helpdesk_service\log.txt"));
+
+            //只有纯文本的邮件
+            Clear();
+            string plain = "打印机卡纸 " + Guid.NewGuid();
+            Send("alice@helpdesk.test", plain, new BodyBuilder { TextBody = "三楼打印机卡纸" });
+            MOService.GetEmail(DateTime.Now);
+            Assert.Contains("三楼打印机卡纸", Tickets(plain).Rows[0]["contents"].ToString());
         }
 
         [Fact]

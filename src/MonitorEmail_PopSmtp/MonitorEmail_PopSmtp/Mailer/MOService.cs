@@ -165,6 +165,8 @@ namespace Book.BLL
             title = msg.Headers.Subject ;
             //读取文本内容
              OpenPop.Mime.MessagePart textmega = msg.FindFirstHtmlVersion();
+            if (textmega == null)
+                textmega = msg.FindFirstPlainTextVersion();
             if (textmega != null)
             {
                 contents += textmega.GetBodyAsText();
