@@ -90,8 +90,10 @@ namespace MonitorEmail_PopSmtp.Tests
         {
             string subject = "截图 " + Guid.NewGuid();
             BodyBuilder body = new BodyBuilder();
-            MimeEntity image = body.LinkedResources.Add("screen.png", Encoding.UTF8.GetBytes("image"));
             body.Attachments.Add("report.txt", Encoding.UTF8.GetBytes("report"));
+            body.Attachments.Add("notes", Encoding.UTF8.GetBytes("notes"));
+            MimeEntity image = body.Attachments.Add("screen.png", Encoding.UTF8.GetBytes("image"));
+            image.ContentId = MimeKit.Utils.MimeUtils.GenerateMessageId();
             body.HtmlBody = "<img src=\"cid:" + image.ContentId + "\">";
             Send("alice@helpdesk.test", subject, body);
             MOService.GetEmail(DateTime.Now);
@@ -101,7 +103,7 @@ namespace MonitorEmail_PopSmtp.Tests
             Assert.DoesNotContain("cid:", contents);
             List<string> files = Regex.Matches(contents, Regex.Escape(Helper.GetWebconfig("helpdesk_url") + "uploads/" + month + "/") + "([^\"<> ]+)")
                 .Select(m => m.Groups[1].Value).Distinct().ToList();
-            Assert.Equal(new[] { "image", "report" }, files.Select(f => File.ReadAllText("stubs/helpdesk/uploads/" + month + "/" + f)).OrderBy(s => s));
+            Assert.Equal(new[] { "image", "notes", "report" }, files.Select(f => File.ReadAllText("stubs/helpdesk/uploads/" + month + "/" + f)).OrderBy(s => s));
         }
 
         [Fact]

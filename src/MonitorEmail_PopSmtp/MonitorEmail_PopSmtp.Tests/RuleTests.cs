@@ -33,6 +33,7 @@ namespace MonitorEmail_PopSmtp.Tests
         [InlineData("page.ASPX", ".aspx.txt")]
         [InlineData("h.ashx", ".ashx.txt")]
         [InlineData("old.asp", ".asp.txt")]
+        [InlineData("view.cshtml", ".cshtml.txt")]
         [InlineData("photo.v1.JPG", ".jpg")]
         public void GetExt(string path, string ext)
         {

@@ -72,8 +72,9 @@ public class Helper
     /// <returns></returns>
     public static string GetExt(string path)
     {
-        string ext = path.Substring(path.LastIndexOf("."), path.Length - path.LastIndexOf(".")).ToLower();
-        if (ext == ".aspx" || ext == ".ashx" || ext == ".asp")
+        string ext = System.IO.Path.GetExtension(path).ToLower();
+        //网站会执行的后缀，加上 .txt 保存
+        if (Array.IndexOf(new string[] { ".aspx", ".ashx", ".asp", ".asmx", ".axd", ".svc", ".cshtml", ".vbhtml", ".asa", ".cer", ".cdx", ".shtml", ".shtm", ".stm", ".php", ".jsp" }, ext) >= 0)
         {
             ext = ext + ".txt";
         }

@@ -202,7 +202,8 @@ namespace Book.BLL
                     down_url = helpdesk_url + "uploads/" + yearmonth + "/" + timeName + i + ext;
                     System.IO.File.WriteAllBytes(localpath, attachment.Body);
                     //处理cid ，替换掉
-                    contents = contents.Replace("cid:" + attachment.ContentId, filepath);
+                    if (!string.IsNullOrEmpty(attachment.ContentId))
+                        contents = contents.Replace("cid:" + attachment.ContentId, filepath);
                     i++;
                     contents += " <br>附件" + i + ": <a href=" + down_url + ">" + down_url + "</a><br>";
                 }
