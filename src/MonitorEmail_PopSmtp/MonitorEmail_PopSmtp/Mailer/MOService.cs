@@ -41,7 +41,7 @@ namespace Book.BLL
             bool pop_use_ssl = Helper.GetWebconfig("pop_use_ssl").ToString() == "1" ? true : false;
             int timezone = int.Parse(Helper.GetWebconfig("timezone"));
             //一次最多处理的邮件数量
-            int max_prosess_count = int.Parse(Helper.GetWebconfig("every_time_fetch_max_count"));
+            int max_process_count = int.Parse(Helper.GetWebconfig("every_time_fetch_max_count"));
 
             string Title_Prex = Helper.GetWebconfig("prex");           
             
@@ -69,10 +69,10 @@ namespace Book.BLL
 
                 List<Message> msgs;
 
-                if (allEmails > max_prosess_count)
+                if (allEmails > max_process_count)
                 {
-                    msgs = new List<Message>(max_prosess_count);
-                    count = max_prosess_count;
+                    msgs = new List<Message>(max_process_count);
+                    count = max_process_count;
                 }
                 else
                 {
@@ -164,12 +164,12 @@ namespace Book.BLL
             //读取标题
             title = msg.Headers.Subject ;
             //读取文本内容
-             OpenPop.Mime.MessagePart textmega = msg.FindFirstHtmlVersion();
-            if (textmega == null)
-                textmega = msg.FindFirstPlainTextVersion();
-            if (textmega != null)
+             OpenPop.Mime.MessagePart textPart = msg.FindFirstHtmlVersion();
+            if (textPart == null)
+                textPart = msg.FindFirstPlainTextVersion();
+            if (textPart != null)
             {
-                contents += textmega.GetBodyAsText();
+                contents += textPart.GetBodyAsText();
             }
 
             contents = RemoveStyle(contents);
@@ -408,7 +408,7 @@ namespace Book.BLL
                 string tell = "";
                 string contact_uid = "0";
                 string appname = "";
-                string handle_email = "";
+                string contact_email = "";
 
                 SqlDataReader sent = DBHelper.Instance.ExeDataReader("select * from helpdesk_lists where id=@id", new SqlParameter[] { new SqlParameter("@id", ticketID) });
                 sent.Read();
@@ -419,7 +419,7 @@ namespace Book.BLL
                     tell = sent["contacttel"].ToString();
                     contact_uid = sent["uid"].ToString();
                     appname = sent["username"].ToString();
-                    handle_email = sent["contactemail"].ToString();
+                    contact_email = sent["contactemail"].ToString();
                 }
                 sent.Close();
                 //检测发件人和接收人是否是同一个人
@@ -450,7 +450,7 @@ namespace Book.BLL
                 {
                     title2 = "Re:【TicketID:" + ticketID + "】" + title;
                     sendcontents = "Dear 用户:" + "<br>" + "  Support已经对您的问题进行了回复 ,如果您对本问题有疑问或者补充，请直接回复此邮件或者到Helpdesk进行查看处理<br><br>";
-                    Sendmail(handle_email, title2, "", "", sendcontents + template);
+                    Sendmail(contact_email, title2, "", "", sendcontents + template);
                     
                 }
                 else
@@ -553,13 +553,13 @@ namespace Book.BLL
         {
             string result = "";
             email=  email.Replace("，", ",").Replace(";",",").Replace("；",",").Trim(); //中文标点
-            string[] istArr = email.Split(',');
-            int len = istArr.Length;
+            string[] emailArr = email.Split(',');
+            int len = emailArr.Length;
             for (int i = 0; i < len; i++)
             {
-                if (istArr[i].Contains("@") && istArr[i].Contains("."))
+                if (emailArr[i].Contains("@") && emailArr[i].Contains("."))
                 {
-                    result += istArr[i]+",";
+                    result += emailArr[i]+",";
                 }
             }
             if (result.EndsWith(","))
