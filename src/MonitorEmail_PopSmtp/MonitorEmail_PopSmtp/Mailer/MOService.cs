@@ -38,7 +38,7 @@ namespace Book.BLL
 
             string pop = Helper.GetWebconfig("pop");
             string pop_port = Helper.GetWebconfig("pop_port");
-            bool pop_use_ssl = Helper.GetWebconfig("pop_use_ssl").ToString() == "1" ? true : false;
+            bool pop_use_ssl = Helper.GetWebconfig("pop_use_ssl") == "1";
             int timezone = int.Parse(Helper.GetWebconfig("timezone"));
             //一次最多处理的邮件数量
             int max_process_count = int.Parse(Helper.GetWebconfig("every_time_fetch_max_count"));
@@ -178,8 +178,7 @@ namespace Book.BLL
             List<MessagePart> attachments = msg.FindAllAttachments();
             //这里的附件文件夹从时间开始
              string yearmonth = System.DateTime.Now.ToString("yyyy-MM");
-            string uppath=Helper.GetWebconfig("helpdesk_webconfig").Replace("web.config", "uploads")+"/"+yearmonth+"/";
-             string dirPath =uppath;
+            string dirPath=Helper.GetWebconfig("helpdesk_webconfig").Replace("web.config", "uploads")+"/"+yearmonth+"/";
             //建立一个路径保存附件
             if (!System.IO.Directory.Exists(dirPath))
                 System.IO.Directory.CreateDirectory(dirPath);
@@ -187,7 +186,7 @@ namespace Book.BLL
             string timeName = System.DateTime.Now.ToString("yyyyMMddHHmmss_");
             //下面两个变量用于本地保存文件用和网页链接到附件用
             int i = 0;
-            string localpath = "", filepath = "", ext = "",helpdesk_url="",applicationname="",down_url="";
+            string localpath = "", filepath = "", ext = "",helpdesk_url="",applicationname="";
            
            helpdesk_url=Helper.GetWebconfig("helpdesk_url");
            applicationname=Helper.GetApp(helpdesk_url);
@@ -199,13 +198,12 @@ namespace Book.BLL
                    ext=Helper.GetExt(attachment.FileName);
                     localpath = dirPath + timeName + i + ext;
                     filepath =helpdesk_url+ "uploads/" + yearmonth+"/"+timeName  + i + ext;
-                    down_url = helpdesk_url + "uploads/" + yearmonth + "/" + timeName + i + ext;
                     System.IO.File.WriteAllBytes(localpath, attachment.Body);
                     //处理cid ，替换掉
                     if (!string.IsNullOrEmpty(attachment.ContentId))
                         contents = contents.Replace("cid:" + attachment.ContentId, filepath);
                     i++;
-                    contents += " <br>附件" + i + ": <a href=" + down_url + ">" + down_url + "</a><br>";
+                    contents += " <br>附件" + i + ": <a href=" + filepath + ">" + filepath + "</a><br>";
                 }
                 catch
                {
@@ -439,7 +437,7 @@ namespace Book.BLL
                 string sendcontents = "";
                 string template =System.IO.File.ReadAllText(Helper.GetWebconfig("helpdesk_webconfig").Replace("web.config", "template/Mailtemplate_reply.htm"));
                 template = template.Replace("$url$", url);
-                template = template.Replace("$id$", ticketID.ToString());
+                template = template.Replace("$id$", ticketID);
                 template = template.Replace("$displayname$", displayname);
                 template = template.Replace("$deptname$", department);
                 template = template.Replace("$submitdate$", System.DateTime.Now.ToString());
@@ -448,14 +446,12 @@ namespace Book.BLL
                 //发送邮件
                 if (isUserReply)
                 {
-                    title2 = "Re:【TicketID:" + ticketID + "】" + title;
                     sendcontents = "Dear 用户:" + "<br>" + "  Support已经对您的问题进行了回复 ,如果您对本问题有疑问或者补充，请直接回复此邮件或者到Helpdesk进行查看处理<br><br>";
                     Sendmail(contact_email, title2, "", "", sendcontents + template);
                     
                 }
                 else
                 {
-                    title2 = "Re:【TicketID:" + ticketID + "】" + title;
                     sendcontents = "Dear Support:" + "<br>" + " 用户有对问题进行回复或者补充，请直接回复此邮件或者到Helpdesk进行查看处理<br><br>";
                     if(always_send_to!="")
                     Sendmail("", "", always_send_to, title2, sendcontents + template);                 
@@ -498,7 +494,7 @@ namespace Book.BLL
 
             string smtp = Helper.GetWebconfig("smtp");
             string smtp_port = Helper.GetWebconfig("smtp_port");
-            bool smtp_use_ssl = Helper.GetWebconfig("smtp_use_ssl").ToString()=="1"?true:false;
+            bool smtp_use_ssl = Helper.GetWebconfig("smtp_use_ssl")=="1";
             int timezone = int.Parse(Helper.GetWebconfig("timezone"));
             
             string f_to="";
